@@ -155,3 +155,16 @@ public sealed class PackageInstallOptions
     public long MaximumArchiveBytes { get; init; } = 512L * 1024 * 1024 * 1024;
     public double MaximumCompressionRatio { get; init; } = 100;
 }
+
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
+public sealed class TrustStore
+{
+    [JsonPropertyName("keys")] public List<TrustedPublicKey>? Keys { get; set; }
+}
+
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
+public sealed class TrustedPublicKey
+{
+    [JsonPropertyName("keyId")] public string? KeyId { get; set; }
+    [JsonPropertyName("publicKey")] public string? PublicKey { get; set; }
+}
