@@ -42,7 +42,7 @@ internal static class ManifestValidator
         var projectRoot = "content/Projects/" + manifest.RootProjectSrc + "/";
         foreach (var requiredName in new[] { "project_config.json", ".project.keyinfo.json", "scene_list.json", "media_refs.json", "current_video_quality.txt" })
         {
-            if (!paths.Contains(projectRoot + requiredName)) throw Invalid("Package is missing required project content '" + requiredName + "'.");
+            if (!manifest.Files.Any(file => file.Path == projectRoot + requiredName)) throw Invalid("Package is missing required project content '" + requiredName + "'.");
         }
         var qualityFile = manifest.Files.Single(file => file.Path == projectRoot + "current_video_quality.txt");
         var highQualityHash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("high"))).ToLowerInvariant();

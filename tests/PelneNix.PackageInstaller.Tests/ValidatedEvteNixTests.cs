@@ -55,6 +55,10 @@ public sealed class ValidatedEvteNixTests : IDisposable
     {
         AssertFails(PackageFailureKind.InvalidPackage, _packages.Build(editManifest: manifest => manifest.Files!.Reverse()));
         AssertFails(PackageFailureKind.InvalidPackage, _packages.Build(content: TestPackages.Content(quality: "low")));
+        var wrongCase = TestPackages.Content();
+        wrongCase.Remove("content/Projects/Demo/current_video_quality.txt");
+        wrongCase["content/Projects/Demo/Current_Video_Quality.txt"] = "high";
+        AssertFails(PackageFailureKind.InvalidPackage, _packages.Build(content: wrongCase));
     }
 
     private PackageInstallException AssertFails(PackageFailureKind kind, string path)
