@@ -63,13 +63,13 @@ internal static class ZipCentralDirectoryPreflight
         ulong entriesOnDisk = U16(eocd[8..]);
         ulong entriesTotal = U16(eocd[10..]);
         ulong size = U32(eocd[12..]);
-        ulong offset32 = U32(eocd[16..]);
+        ulong recordedOffset = U32(eocd[16..]);
         long absoluteEocdOffset = archive.Length - tailLength + eocdOffset;
-        long absoluteLocatorOffset = absoluteEocdOffset;
+        long nextRecordOffset = absoluteEocdOffset;
         // A saturated 16- or 32-bit field means the real value is in the ZIP64 record, found
         // through the 20-byte locator just before the end record.
         if (entriesOnDisk == ushort.MaxValue || entriesTotal == ushort.MaxValue ||
-            size == uint.MaxValue || offset32 == uint.MaxValue)
+            size == uint.MaxValue || recordedOffset == uint.MaxValue)
         {
             long locatorStart = absoluteEocdOffset - 20;
             if (locatorStart < 0)
@@ -110,10 +110,10 @@ internal static class ZipCentralDirectoryPreflight
             entriesOnDisk = U64(zip64.AsSpan(24));
             entriesTotal = U64(zip64.AsSpan(32));
             size = U64(zip64.AsSpan(40));
-            offset32 = U64(zip64.AsSpan(48));
+            recordedOffset = U64(zip64.AsSpan(48));
             // With ZIP64 the central directory must end where the ZIP64 record begins, not at the
             // end record.
-            absoluteLocatorOffset = zip64Start;
+            nextRecordOffset = zip64Start;
         }
 
         // At least 3 entries: manifest, signature and one or more content files.
@@ -123,11 +123,11 @@ internal static class ZipCentralDirectoryPreflight
             throw Invalid("Package ZIP entry count is outside its supported range.");
         }
         if (size == 0 || size > (ulong)options.MaximumCentralDirectoryBytes ||
-            offset32 > long.MaxValue || size > long.MaxValue)
+            recordedOffset > long.MaxValue || size > long.MaxValue)
         {
             throw Invalid("Package ZIP central directory is outside its supported range.");
         }
-        long directoryOffset = (long)offset32;
+        long directoryOffset = (long)recordedOffset;
         long directorySize = (long)size;
         long expectedEnd;
         try
@@ -142,7 +142,7 @@ internal static class ZipCentralDirectoryPreflight
                 exception);
         }
         // The directory must end exactly at the next record, leaving no hidden bytes between them.
-        if (directoryOffset < 0 || expectedEnd != absoluteLocatorOffset)
+        if (directoryOffset < 0 || expectedEnd != nextRecordOffset)
         {
             throw Invalid("Package ZIP central directory has an invalid location.");
         }
