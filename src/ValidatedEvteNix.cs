@@ -323,11 +323,10 @@ internal sealed class ValidatedEvteNix : IDisposable
             {
                 throw Invalid("Package file ended before its signed size.");
             }
-            string actualHash = Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
-            // Both sides are parsed from hex, so case differences in the manifest hash do not
-            // matter; a non-hex manifest value throws FormatException here.
+            // The manifest hash is parsed from hex, so case differences in it do not matter; a
+            // non-hex manifest value throws FormatException here.
             if (!CryptographicOperations.FixedTimeEquals(
-                Convert.FromHexString(actualHash),
+                hash.GetHashAndReset(),
                 Convert.FromHexString(expected.Sha256)))
             {
                 throw Invalid("Package file SHA-256 does not match its signed manifest.");
