@@ -51,7 +51,6 @@ internal sealed class ActiveCatalogStore
             ValidatedEvteNix.WriteNewFile(temporaryPath, bytes, true);
             if (File.Exists(_catalogPath)) { File.Replace(temporaryPath, _catalogPath, backupPath, ignoreMetadataErrors: false); TryDeleteFile(backupPath); }
             else File.Move(temporaryPath, _catalogPath);
-            return;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { throw new PackageInstallException(PackageFailureKind.Storage, "Active package catalog could not be published.", ex); }
         finally { TryDeleteFile(temporaryPath); TryDeleteFile(backupPath); }
